@@ -1,0 +1,15 @@
+namespace SyveVik.Shared;
+
+public enum AccessMode
+{
+    GuestAgentOnly,
+    ConsumerClient
+}
+
+public sealed record AccessModeResponse(
+    AccessMode AccessMode,
+    bool CanReceiveSupport,
+    bool CanStartOutgoingSupport,
+    int MaxOutgoingSessionsPerDay,
+    int MaxSessionMinutes,
+    string Message);

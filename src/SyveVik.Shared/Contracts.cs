@@ -1,0 +1,18 @@
+namespace SyveVik.Shared;
+
+public enum SessionStatus
+{
+    WaitingForSupport,
+    SupportRequestReceived,
+    Connected,
+    Denied,
+    Disconnected,
+    Expired,
+    Stopped
+}
+
+public enum RelayRole
+{
+    Customer,
+    Viewer
+}
