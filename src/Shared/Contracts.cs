@@ -85,7 +85,7 @@ public sealed record ClientAppSettings(
         var normalized = serverAddress.Trim();
         if (!normalized.Contains("://", StringComparison.Ordinal))
         {
-            normalized = (IsLocalOrPrivateHost(normalized) ? "http" : "https") + "://" + normalized;
+            normalized = (IsLocalOrPrivateHost(normalized.Split(':', '/')[0]) ? "http" : "https") + "://" + normalized;
         }
 
         if (!Uri.TryCreate(normalized, UriKind.Absolute, out var uri))

@@ -3,7 +3,11 @@ namespace SyveVik.Shared;
 public enum AccessMode
 {
     GuestAgentOnly,
-    ConsumerClient
+    ConsumerClient,
+    ActiveCustomer,
+    TrialUser,
+    ExpiredTrialIncomingOnly,
+    SupportStaff
 }
 
 public sealed record AccessModeResponse(

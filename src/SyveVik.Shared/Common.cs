@@ -13,11 +13,3 @@ public static class SyveVikDefaults
     public const int TrialMaxSessionMinutes = 30;
     public const int TrialRemoteAccessDays = 30;
 }
-
-public enum AccessMode
-{
-    ActiveCustomer,
-    TrialUser,
-    ExpiredTrialIncomingOnly,
-    SupportStaff
-}
