@@ -63,7 +63,7 @@ try
     await Expect(RelayMessageTypes.ApprovalGranted);
     await Expect(RelayMessageTypes.ScreenFrame);
 
-    await viewer.SendAsync(new RelayMessage { Type = RelayMessageTypes.InputMouseClick, SessionId = sessionId, Button = "left", XPercent = 50, YPercent = 25 }, CancellationToken.None);
+    await viewer.SendAsync(new RelayMessage { Type = RelayMessageTypes.InputMouseClick, SessionId = sessionId, XPercent = 50, YPercent = 25 }, CancellationToken.None);
     await Expect(RelayMessageTypes.InputMouseClick);
 }
 catch (TimeoutException ex)
