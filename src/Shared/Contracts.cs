@@ -85,7 +85,7 @@ public sealed record ClientAppSettings(
         var normalized = serverAddress.Trim();
         if (!normalized.Contains("://", StringComparison.Ordinal))
         {
-            normalized = (IsLocalOrPrivateHost(normalized.Split(':', '/')[0]) ? "http" : "https") + "://" + normalized;
+            normalized = (Uri.TryCreate("http://" + normalized, UriKind.Absolute, out var hostOnly) && IsLocalOrPrivateHost(hostOnly.Host) ? "http" : "https") + "://" + normalized;
         }
 
         if (!Uri.TryCreate(normalized, UriKind.Absolute, out var uri))
@@ -141,7 +141,7 @@ public sealed record ClientAppSettings(
             return true;
         }
 
-        if (!host.Contains('.', StringComparison.Ordinal))
+        if (!host.Contains('.', StringComparison.Ordinal) && !host.Contains(':', StringComparison.Ordinal))
         {
             return true;
         }

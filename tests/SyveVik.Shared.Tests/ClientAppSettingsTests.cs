@@ -27,6 +27,8 @@ public sealed class ClientAppSettingsTests : IDisposable
     [InlineData("10.0.0.5:6000", "http://10.0.0.5:6000", "ws://10.0.0.5:6000/relay")]
     [InlineData("support.example.com", "https://support.example.com", "wss://support.example.com/relay")]
     [InlineData("http://support.example.com:8080", "https://support.example.com", "wss://support.example.com/relay")]
+    [InlineData("[2001:db8::1]:8443", "https://[2001:db8::1]:8443", "wss://[2001:db8::1]:8443/relay")]
+    [InlineData("[fd00::5]", "http://[fd00::5]:5088", "ws://[fd00::5]:5088/relay")]
     [InlineData("172.32.0.1", "https://172.32.0.1", "wss://172.32.0.1/relay")]
     public void FromServerAddress_PicksSchemeAndPortByHost(string address, string apiUrl, string relayUrl)
     {
