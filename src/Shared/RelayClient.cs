@@ -27,7 +27,7 @@ public sealed class RelayClient : IAsyncDisposable
         _receiveCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         await _socket.ConnectAsync(uri, cancellationToken);
-    _ = Task.Run(() => ReceiveLoopAsync(_receiveCts.Token), CancellationToken.None);
+        _ = Task.Run(() => ReceiveLoopAsync(_receiveCts.Token), CancellationToken.None);
     }
 
     public async Task SendAsync(RelayMessage message, CancellationToken cancellationToken)
