@@ -33,8 +33,8 @@ public sealed record ClientAppSettings(
     private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new(System.Text.Json.JsonSerializerDefaults.Web);
 
     public static ClientAppSettings LocalDefault { get; } = new(
-        "http://localhost:5088",
-        "ws://localhost:5088/relay");
+        SyveVikDefaults.LocalApiUrl,
+        SyveVikDefaults.LocalRelayUrl);
 
     public static string UserSettingsPath =>
         System.IO.Path.Combine(
